@@ -81,6 +81,7 @@ namespace KNmIpresBD
             g_valueA = valueA;
             g_valueB = valueB;
             com = new ServiceWrapper<KNmIpresBD.ServiceReference.IKNmIpresWCF>(valueA, valueB).Channel;
+            ((IClientChannel)com).Faulted += OnChannelFaulted;
         }
 
 

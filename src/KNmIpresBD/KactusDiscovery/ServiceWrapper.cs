@@ -1,0 +1,19 @@
+using System;
+using System.ServiceModel;
+
+namespace KactusDiscovery
+{
+    // Abre el canal WCF hacia el servicio del back end Kactus en net.tcp://valueA:valueB/<contrato sin la I inicial>
+    public class ServiceWrapper<T>
+    {
+        public T Channel { get; private set; }
+
+        public ServiceWrapper(string valueA, string valueB)
+        {
+            string servicio = typeof(T).Name.Substring(1);
+            EndpointAddress direccion = new EndpointAddress("net.tcp://" + valueA + ":" + valueB + "/" + servicio);
+            ChannelFactory<T> fabrica = new ChannelFactory<T>(new NetTcpBinding(SecurityMode.None), direccion);
+            Channel = fabrica.CreateChannel();
+        }
+    }
+}
