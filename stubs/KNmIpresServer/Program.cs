@@ -23,10 +23,11 @@ namespace KNmIpresServer
             }
             KNmIpresWCF.Conexion = conexion;
 
+            string direccion = "net.tcp://localhost:" + args[0] + "/KNmIpresWCF";
             ServiceHost host = new ServiceHost(typeof(KNmIpresWCF));
-            host.AddServiceEndpoint(typeof(IKNmIpresWCF), new NetTcpBinding(SecurityMode.None), "net.tcp://localhost:" + args[0] + "/KNmIpresWCF");
+            host.AddServiceEndpoint(typeof(IKNmIpresWCF), new NetTcpBinding(SecurityMode.None), direccion);
             host.Open();
-            Console.WriteLine("KNmIpresServer escuchando en net.tcp://localhost:" + args[0] + "/KNmIpresWCF");
+            Console.WriteLine("KNmIpresServer escuchando en " + direccion);
             Thread.Sleep(Timeout.Infinite);
         }
     }
