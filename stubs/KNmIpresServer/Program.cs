@@ -25,7 +25,7 @@ namespace KNmIpresServer
 
             string direccion = "net.tcp://localhost:" + args[0] + "/KNmIpresWCF";
             ServiceHost host = new ServiceHost(typeof(KNmIpresWCF));
-            host.AddServiceEndpoint(typeof(IKNmIpresWCF), new NetTcpBinding(SecurityMode.None), direccion);
+            host.AddServiceEndpoint(typeof(IKNmIpresWCF), new NetTcpBinding(SecurityMode.Transport), direccion);
             host.Open();
             Console.WriteLine("KNmIpresServer escuchando en " + direccion);
             Thread.Sleep(Timeout.Infinite);

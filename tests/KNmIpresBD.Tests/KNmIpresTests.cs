@@ -245,6 +245,11 @@ namespace KNmIpresBD.Tests
             int recibidos;
             kactus.AS_GetRecords("usuarios", -1, out recibidos, 0, "", ref parametros, ref owner);
             Assert.Equal(2, recibidos);
+
+            servidor.Reiniciar();
+            object datos;
+            string error;
+            Assert.Equal(1, kactus.ProgramLogin(new object[] { "admin", "kactus", "Pruebas" }, out datos, out error)); // la conexión caída no es un ingreso
         }
     }
 }

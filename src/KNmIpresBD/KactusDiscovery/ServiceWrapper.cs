@@ -11,7 +11,7 @@ namespace KactusDiscovery
         {
             string servicio = typeof(T).Name.Substring(1);
             EndpointAddress direccion = new EndpointAddress("net.tcp://" + valueA + ":" + valueB + "/" + servicio);
-            ChannelFactory<T> fabrica = new ChannelFactory<T>(new NetTcpBinding(SecurityMode.None), direccion);
+            ChannelFactory<T> fabrica = new ChannelFactory<T>(new NetTcpBinding(SecurityMode.Transport), direccion);
             Channel = fabrica.CreateChannel();
         }
     }
