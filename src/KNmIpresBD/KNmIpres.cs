@@ -16,7 +16,7 @@ namespace KNmIpresBD
     [System.Runtime.InteropServices.GuidAttribute("D5B79D47-C54A-4A02-A7F1-EC99BD390897")]
     public interface IKNmIpres
     {
-        void Set_Appserver(string valueA, string valueB);
+        void Set_Appserver(string pStServidor, string pStPuerto);
 
         int ProgramLogin(object p_data_in, //data_in [0]=login,[1]=password, [2]=nombre del programa, 
             //[3-...] Parámetros adicionales del WS data_in[3] = TipUsu, data_in[4] = CodUsu
@@ -61,8 +61,8 @@ namespace KNmIpresBD
         private Object g_data_out;
         private string g_Txterror;
 
-        private string g_valueA;
-        private string g_valueB;
+        private string g_servidor;
+        private string g_puerto;
 
         public KNmIpres()
         {
@@ -71,16 +71,16 @@ namespace KNmIpresBD
 
         private void InicializaServer()
         {
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_servidor, g_puerto);
             if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
                 throw new COMException(g_Txterror);
         }
 
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string pStServidor, string pStPuerto)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
-            com = new ServiceWrapper<KNmIpresBD.ServiceReference.IKNmIpresWCF>(valueA, valueB).Channel;
+            g_servidor = pStServidor;
+            g_puerto = pStPuerto;
+            com = new ServiceWrapper<KNmIpresBD.ServiceReference.IKNmIpresWCF>(pStServidor, pStPuerto).Channel;
             ((IClientChannel)com).Faulted += OnChannelFaulted;
         }
 
