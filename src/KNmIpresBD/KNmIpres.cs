@@ -216,7 +216,7 @@ namespace KNmIpresBD
             catch (CommunicationException e)
             {
                 InicializaServer();
-                return com.AS_DataRequest(ProviderName, pData); ;
+                return com.AS_DataRequest(ProviderName, pData);
             }
             catch (TimeoutException e)
             {
@@ -266,7 +266,7 @@ namespace KNmIpresBD
             catch (CommunicationException e)
             {
                 InicializaServer();
-                return com.AS_GetParams(ProviderName, ref OwnerData); ;
+                return com.AS_GetParams(ProviderName, ref OwnerData);
             }
             catch (TimeoutException e)
             {
@@ -291,7 +291,7 @@ namespace KNmIpresBD
             catch (CommunicationException e)
             {
                 InicializaServer();
-                return com.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData); ;
+                return com.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData);
             }
             catch (TimeoutException e)
             {
