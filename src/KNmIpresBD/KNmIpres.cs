@@ -495,8 +495,7 @@ namespace KNmIpresBD
             try
             {
                 object[] pData = (object[])pDataIN;
-                int Retorno = com.GenerarRMT(pData);
-                return Retorno;
+                return com.GenerarRMT(pData);
             }
             catch (FaultException e)
             {
